@@ -1,0 +1,7 @@
+// The start: does the loader's part. CraftFromContainers, the plug-in's soft dependency, goes on
+// the GameObject first, then the plug-in; each one's Awake runs as it is added.
+using UnityEngine;
+
+var manager = new GameObject("Loader");
+manager.AddComponent<CraftFromContainers.BepInExPlugin>();
+manager.AddComponent<PelriZo.MelteNoFixesPlugin>();
