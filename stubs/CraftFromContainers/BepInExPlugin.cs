@@ -1,7 +1,6 @@
 // Stand-in for the CraftFromContainers mod: its prefixes read the items that they would take
 // from the user and the containers near the user by their drop prefab's name, so an item whose
 // drop prefab is missing makes them throw. Not the mod itself.
-using System.Collections.Generic;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -16,22 +15,20 @@ namespace CraftFromContainers
             new Harmony("aedenthorn.CraftFromContainers").PatchAll(typeof(BepInExPlugin).Assembly);
         }
 
-        private static List<string> ItemNames(Inventory inventory)
+        // Reads each item by its drop prefab's name, as the mod does before it takes one.
+        private static void ItemNames(Inventory inventory)
         {
-            var names = new List<string>();
-            foreach (var item in inventory.GetAllItems()) names.Add(item.m_dropPrefab.name);
-            return names;
+            foreach (var item in inventory.GetAllItems()) _ = item.m_dropPrefab.name;
         }
 
-        private static List<string> NearbyItemNames(Humanoid user)
+        private static void NearbyItemNames(Humanoid user)
         {
-            var names = ItemNames(user.GetInventory());
+            ItemNames(user.GetInventory());
             foreach (var collider in Physics.OverlapSphere(user.transform.position, 20f))
             {
                 var container = collider.GetComponentInParent<Container>();
-                if (container != null) names.AddRange(ItemNames(container.GetInventory()));
+                if (container != null) ItemNames(container.GetInventory());
             }
-            return names;
         }
 
         [HarmonyPatch(typeof(Smelter), "OnAddOre")]
