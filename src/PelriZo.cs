@@ -37,9 +37,8 @@ namespace PelriZo
         {
             try
             {
-                var assemblies = AppDomain.CurrentDomain.GetAssemblies();
                 System.Reflection.Assembly cfcAssembly = null;
-                foreach (var asm in assemblies)
+                foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
                     // Matching is by exact assembly simple name; if CraftFromContainers is absent
                     // or loads later than this Awake, no finalizers are attached and nothing is
@@ -99,7 +98,7 @@ namespace PelriZo
         {
             if (__exception != null)
             {
-                UnityEngine.Debug.LogWarning($"[MelteNoFixes] Safely caught and suppressed exception in CraftFromContainers: {__exception.Message}");
+                Debug.LogWarning($"[MelteNoFixes] Safely caught and suppressed exception in CraftFromContainers: {__exception.Message}");
             }
             // Returning null from a Harmony finalizer swallows the exception, so a failing
             // CraftFromContainers prefix never reaches the game's call. Returning __exception
@@ -497,7 +496,7 @@ namespace PelriZo
                 // overwritten and repeated calls are cheap.
                 if (item != null && item.m_dropPrefab == null && item.m_shared != null)
                 {
-                    // 1) Try the vanilla prefab lookup by shared data
+                    // Try the vanilla prefab lookup by shared data
                     GameObject prefab = ObjectDB.instance.GetItemPrefab(item.m_shared);
                     // The name fallback runs only when the direct lookup fails. An empty or null
                     // name is skipped so it can't match an ObjectDB entry that also has an empty
