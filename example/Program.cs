@@ -2,6 +2,6 @@
 // the GameObject first, then the plug-in; each one's Awake runs as it is added.
 using UnityEngine;
 
-var manager = new GameObject("Loader");
-manager.AddComponent<CraftFromContainers.BepInExPlugin>();
-manager.AddComponent<PelriZo.MelteNoFixesPlugin>();
+var loader = new GameObject("Loader");
+loader.AddComponent<CraftFromContainers.BepInExPlugin>();
+loader.AddComponent<PelriZo.MelteNoFixesPlugin>();

@@ -18,9 +18,9 @@ public class JobTests
     {
         loadLog = Log(() =>
         {
-            var manager = new GameObject("Loader");
-            manager.AddComponent<CraftFromContainers.BepInExPlugin>();
-            manager.AddComponent<PelriZo.MelteNoFixesPlugin>();
+            var loader = new GameObject("Loader");
+            loader.AddComponent<CraftFromContainers.BepInExPlugin>();
+            loader.AddComponent<PelriZo.MelteNoFixesPlugin>();
         });
     }
 
